@@ -1,8 +1,12 @@
 // Stand-in for SubSonic 2's runtime: the ActiveRecord base class, its interfaces and the ActiveList collection.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Data;
+using System.Text;
+using System.Web;
+using System.Xml.Linq;
 using SubSonic.Utilities;
 
 namespace SubSonic
@@ -59,6 +63,10 @@ namespace SubSonic
         private static TableSchema.Table baseSchema;
         private TableSchema.TableColumnSettingCollection columnSettings;
         private readonly List<string> loadingHistory = new List<string>();
+        private readonly List<string> errors = new List<string>();
+        private string nullExceptionMessage = "{0} requires a value";
+        private string invalidTypeExceptionMessage = "{0} is not a valid {1}";
+        private string lengthExceptionMessage = "{0} is longer than {1} characters";
         private bool isNew;
         private bool isLoaded;
 
@@ -81,8 +89,6 @@ namespace SubSonic
             item.LoadByKey(id.Value);
             return item.IsLoaded ? item : null;
         }
-
-        #region State
 
         public bool IsNew
         {
@@ -117,10 +123,6 @@ namespace SubSonic
             foreach (TableSchema.TableColumnSetting setting in GetColumnSettings())
                 setting.IsDirty = false;
         }
-
-        #endregion
-
-        #region Schema and Values
 
         public string TableName
         {
@@ -203,12 +205,11 @@ namespace SubSonic
 
         public void ForceDefaults()
         {
-            throw new NotImplementedException();
+            SetDefaults();
+            foreach (TableSchema.TableColumn column in baseSchema.Columns)
+                if (!String.IsNullOrEmpty(column.DefaultSetting))
+                    LoadValue(column.ColumnName, baseSchema.Provider.ExecuteScalar(new QueryCommand("SELECT " + column.DefaultSetting, ProviderName)));
         }
-
-        #endregion
-
-        #region Loading
 
         public void LoadByKey(object keyID)
         {
@@ -239,10 +240,6 @@ namespace SubSonic
                 }
             }
         }
-
-        #endregion
-
-        #region Commands and Save
 
         public QueryCommand GetInsertCommand(string useUser)
         {
@@ -314,76 +311,128 @@ namespace SubSonic
             MarkClean();
         }
 
-        #endregion
-
-        #region Record Tools
-
         public string NullExceptionMessage
         {
-            get { throw new NotImplementedException(); }
+            get { return nullExceptionMessage; }
+            set { nullExceptionMessage = value; }
         }
 
         public string InvalidTypeExceptionMessage
         {
-            get { throw new NotImplementedException(); }
+            get { return invalidTypeExceptionMessage; }
+            set { invalidTypeExceptionMessage = value; }
         }
 
         public string LengthExceptionMessage
         {
-            get { throw new NotImplementedException(); }
+            get { return lengthExceptionMessage; }
+            set { lengthExceptionMessage = value; }
         }
 
         public void ValidateColumnSettings()
         {
-            throw new NotImplementedException();
+            errors.Clear();
+            foreach (TableSchema.TableColumn column in baseSchema.Columns)
+            {
+                object value = GetColumnValue(column.ColumnName);
+                if (value == null)
+                {
+                    if (!column.IsNullable && !column.AutoIncrement)
+                        errors.Add(String.Format(NullExceptionMessage, column.ColumnName));
+                    continue;
+                }
+                try
+                {
+                    Utility.ChangeType(value, Utility.GetSystemType(column.DataType));
+                }
+                catch (Exception)
+                {
+                    errors.Add(String.Format(InvalidTypeExceptionMessage, column.ColumnName, column.DataType));
+                    continue;
+                }
+                string text = value as string;
+                if (text != null && column.MaxLength > 0 && text.Length > column.MaxLength)
+                    errors.Add(String.Format(LengthExceptionMessage, column.ColumnName, column.MaxLength));
+            }
         }
 
         public bool HasErrors()
         {
-            throw new NotImplementedException();
+            return errors.Count > 0;
         }
 
         public void LoadFromPost()
         {
-            throw new NotImplementedException();
+            LoadFromPost(true);
         }
 
         public void LoadFromPost(bool validateSettings)
         {
-            throw new NotImplementedException();
+            NameValueCollection form = HttpContext.Current.Request.Form;
+            foreach (TableSchema.TableColumn column in baseSchema.Columns)
+            {
+                string text = form[column.ColumnName];
+                if (text != null)
+                    SetColumnValue(column.ColumnName, text.Length == 0 ? null : text);
+            }
+            loadingHistory.Add("from a form");
+            if (validateSettings)
+                ValidateColumnSettings();
         }
 
         public string Inspect()
         {
-            throw new NotImplementedException();
+            return Inspect(true);
         }
 
         public string Inspect(bool includeLoadingHistory)
         {
-            throw new NotImplementedException();
+            StringBuilder sb = new StringBuilder();
+            sb.AppendFormat("{0}: IsNew={1}, IsLoaded={2}, IsDirty={3}", TableName, IsNew, IsLoaded, IsDirty).AppendLine();
+            foreach (TableSchema.TableColumnSetting setting in GetColumnSettings())
+                sb.AppendFormat("{0} = {1}", setting.ColumnName, setting.CurrentValue).AppendLine();
+            foreach (string error in errors)
+                sb.AppendLine(error);
+            if (includeLoadingHistory)
+                foreach (string load in loadingHistory)
+                    sb.AppendLine("Loaded " + load);
+            return sb.ToString();
         }
 
         public string ToXML()
         {
-            throw new NotImplementedException();
+            XElement element = new XElement(TableName);
+            foreach (TableSchema.TableColumnSetting setting in GetColumnSettings())
+                element.SetAttributeValue(setting.ColumnName, setting.CurrentValue);
+            return element.ToString();
         }
 
         public object NewFromXML(string xml)
         {
-            throw new NotImplementedException();
+            T item = new T();
+            foreach (XAttribute attribute in XElement.Parse(xml).Attributes())
+                item.LoadValue(attribute.Name.LocalName, attribute.Value);
+            item.loadingHistory.Add("from XML");
+            return item;
         }
 
         public void CopyTo(DataTable destination)
         {
-            throw new NotImplementedException();
+            foreach (TableSchema.TableColumn column in baseSchema.Columns)
+                if (!destination.Columns.Contains(column.ColumnName))
+                    destination.Columns.Add(column.ColumnName, Utility.GetSystemType(column.DataType));
+            DataRow row = destination.NewRow();
+            foreach (TableSchema.TableColumnSetting setting in GetColumnSettings())
+                row[setting.ColumnName] = setting.CurrentValue ?? DBNull.Value;
+            destination.Rows.Add(row);
         }
 
         public void CopyFrom(DataRow source)
         {
-            throw new NotImplementedException();
+            foreach (DataColumn column in source.Table.Columns)
+                LoadValue(column.ColumnName, source[column]);
+            loadingHistory.Add("from a DataRow");
         }
-
-        #endregion
     }
 
     [Serializable]

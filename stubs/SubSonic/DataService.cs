@@ -18,18 +18,16 @@ namespace SubSonic
 
         public static DataProvider GetInstance(string providerName)
         {
-            lock (providers)
-            {
-                if (!providers.ContainsKey(providerName))
-                    providers[providerName] = new DataProvider(providerName);
-                return providers[providerName];
-            }
+            if (!providers.ContainsKey(providerName))
+                providers[providerName] = new DataProvider(providerName);
+            return providers[providerName];
         }
     }
 
     public class DataProvider
     {
         private readonly string name;
+        private ConnectionStringSettings settings;
         private readonly Dictionary<string, TableSchema.Table> schemas = new Dictionary<string, TableSchema.Table>();
 
         public DataProvider(string providerName)
@@ -49,16 +47,7 @@ namespace SubSonic
 
         public IDataReader GetReader(QueryCommand qry)
         {
-            DbCommand cmd = CreateCommand(qry);
-            try
-            {
-                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
-            }
-            catch
-            {
-                cmd.Connection.Close();
-                throw;
-            }
+            return CreateCommand(qry).ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         public object ExecuteScalar(QueryCommand qry)
@@ -70,7 +59,8 @@ namespace SubSonic
 
         private DbCommand CreateCommand(QueryCommand qry)
         {
-            ConnectionStringSettings settings = ConfigurationManager.ConnectionStrings[name];
+            if (settings == null)
+                settings = ConfigurationManager.ConnectionStrings[name];
             if (settings == null)
                 throw new ConfigurationErrorsException("No connection string named '" + name + "' in the program's config.");
             DbConnection conn = DbProviderFactories.GetFactory(settings.ProviderName).CreateConnection();
