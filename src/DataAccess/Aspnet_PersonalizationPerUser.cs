@@ -126,10 +126,6 @@ namespace DataAccess
 		    {
 			    return GetColumnValue<Guid>(Columns.Id);
 		    }
-            set 
-		    {
-			    SetColumnValue(Columns.Id, value);
-            }
         }
         
         [XmlAttribute("PathId")]
@@ -140,10 +136,6 @@ namespace DataAccess
 		    {
 			    return GetColumnValue<Guid?>(Columns.PathId);
 		    }
-            set 
-		    {
-			    SetColumnValue(Columns.PathId, value);
-            }
         }
         
         [XmlAttribute("UserId")]
@@ -168,10 +160,6 @@ namespace DataAccess
 		    {
 			    return GetColumnValue<byte[]>(Columns.PageSettings);
 		    }
-            set 
-		    {
-			    SetColumnValue(Columns.PageSettings, value);
-            }
         }
         
         [XmlAttribute("LastUpdatedDate")]
@@ -182,10 +170,6 @@ namespace DataAccess
 		    {
 			    return GetColumnValue<DateTime>(Columns.LastUpdatedDate);
 		    }
-            set 
-		    {
-			    SetColumnValue(Columns.LastUpdatedDate, value);
-            }
         }
 	    #endregion
 

@@ -29,16 +29,6 @@ namespace DataAccess
         #endregion
 
         #region Schema and Query Accessors	    
-        public static TableSchema.Table Schema
-        {
-            get
-            {
-                if (BaseSchema == null)
-                    SetSQLProps();
-                return BaseSchema;
-            }
-        }
-
         private static void GetTableSchema() 
         { 
             if(!IsSchemaInitialized)
