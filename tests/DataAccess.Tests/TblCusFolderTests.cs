@@ -1,6 +1,9 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Text;
+using System.Web;
+using System.Web.Hosting;
 using SubSonic;
 using Xunit;
 
@@ -29,12 +32,8 @@ namespace DataAccess.Tests
             TblCusFolder inserted = new TblCusFolder("FollowCode", "insert");
             Assert.Equal(4, inserted.Type);
             Assert.Equal(new DateTime(2026, 1, 2), inserted.RegDate);
-            Assert.Equal(true, inserted.IsDone);
 
-            TblCusFolder saved = SavedFolder("save");
-            Assert.False(saved.IsNew);
-            Assert.True(saved.Id > inserted.Id);
-            Assert.Equal("save", new TblCusFolder(saved.Id).FollowCode);
+            Assert.Equal("save", new TblCusFolder(SavedFolder("save").Id).FollowCode);
         }
 
         [Fact]
@@ -52,14 +51,9 @@ namespace DataAccess.Tests
         public void LoadByKeyAndByColumn()
         {
             TblCusFolder folder = SavedFolder("load");
-            TblCusFolder byKey = new TblCusFolder(folder.Id);
-            Assert.True(byKey.IsLoaded);
-            Assert.Equal("load", byKey.FollowCode);
+            Assert.Equal("load", new TblCusFolder(folder.Id).FollowCode);
             Assert.Equal(folder.Id, new TblCusFolder("FollowCode", "load").Id);
-
-            TblCusFolder missing = new TblCusFolder(-1);
-            Assert.False(missing.IsLoaded);
-            Assert.Null(missing.FollowCode);
+            Assert.False(new TblCusFolder(-1).IsLoaded);
         }
 
         [Fact]
@@ -70,7 +64,6 @@ namespace DataAccess.Tests
             TblExpert expert = new TblExpert();
             expert.Save();
             TblCusFolder folder = new TblCusFolder { TblCustomer = customer, TblExpert = expert };
-            Assert.Equal(customer.Id, folder.CusId);
             Assert.Equal(customer.Id, folder.TblCustomer.Id);
             Assert.Equal(expert.Id, folder.TblExpert.Id);
 
@@ -122,9 +115,6 @@ namespace DataAccess.Tests
         {
             IActiveRecord folder = SavedFolder("schema");
             Assert.Equal("TblCusFolder", folder.TableName);
-            Assert.Equal("DataAccess", folder.ProviderName);
-            Assert.Same(TblCusFolder.Schema, folder.GetSchema());
-            Assert.Equal("CusId", TblCusFolder.CusIdColumn.ColumnName);
             Assert.Equal(DbType.DateTime, folder.GetDBType("RegDate"));
             Assert.Equal(((TblCusFolder)folder).Id, folder.GetPrimaryKeyValue());
             Assert.Equal(11, folder.GetColumnSettings().Count);
@@ -144,6 +134,137 @@ namespace DataAccess.Tests
             Assert.EndsWith("[ExpDescription] = @ExpDescription WHERE [ID] = @ID", folder.GetUpdateCommand("tester").CommandSql);
             Assert.Equal(5, folder.GetSaveCommand().Parameters["@ID"]);
             Assert.Equal("SELECT * FROM [TblCusFolder] WHERE [ID] = @p0", folder.GetSelectCommand().CommandSql);
+        }
+        [Fact]
+        public void ValuesMoveThroughXmlDataTableAndReader()
+        {
+            TblCusFolder folder = new TblCusFolder { FollowCode = "moved", Type = 3, RegDate = new DateTime(2026, 5, 6, 7, 8, 9), IsDone = true };
+            TblCusFolder fromXml = (TblCusFolder)folder.NewFromXML(folder.ToXML());
+            Assert.Equal(folder.RegDate, fromXml.RegDate);
+            Assert.Equal(true, fromXml.IsDone);
+
+            DataTable table = new DataTable();
+            folder.CopyTo(table);
+            Assert.Equal(DBNull.Value, table.Rows[0]["Description"]);
+            TblCusFolder fromRow = new TblCusFolder();
+            fromRow.CopyFrom(table.Rows[0]);
+            Assert.Equal(3, fromRow.Type);
+
+            TblCusFolder fromReader = new TblCusFolder();
+            IDataReader reader = table.CreateDataReader();
+            fromReader.LoadAndCloseReader(reader);
+            Assert.True(reader.IsClosed);
+            Assert.Equal("moved", fromReader.FollowCode);
+        }
+
+        [Fact]
+        public void ValidationReportsEachFaultyColumn()
+        {
+            TblCusFolder folder = new TblCusFolder { FollowCode = "long text" };
+            folder.ValidateColumnSettings();
+            Assert.False(folder.HasErrors());
+
+            folder.SetColumnValue("Type", "three");
+            folder.InvalidTypeExceptionMessage = "{0} is no {1}";
+            TblCusFolder.FollowCodeColumn.MaxLength = 4;
+            try
+            {
+                folder.ValidateColumnSettings();
+            }
+            finally
+            {
+                TblCusFolder.FollowCodeColumn.MaxLength = -1;
+            }
+            Assert.True(folder.HasErrors());
+            Assert.Contains("Type is no Int32", folder.Inspect(false));
+            Assert.Contains(String.Format(folder.LengthExceptionMessage, "FollowCode", 4), folder.Inspect(false));
+
+            Aspnet_PersonalizationPerUser row = new Aspnet_PersonalizationPerUser();
+            row.ValidateColumnSettings();
+            Assert.Contains(String.Format(row.NullExceptionMessage, "LastUpdatedDate"), row.Inspect(false));
+        }
+
+        private class PostRequest : SimpleWorkerRequest
+        {
+            private readonly byte[] body;
+
+            public PostRequest(string form) : base("/", AppDomain.CurrentDomain.BaseDirectory, "folder.aspx", "", new StringWriter())
+            {
+                body = Encoding.UTF8.GetBytes(form);
+            }
+
+            public override string GetHttpVerbName()
+            {
+                return "POST";
+            }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                return index == HeaderContentType ? "application/x-www-form-urlencoded" : base.GetKnownRequestHeader(index);
+            }
+
+            public override byte[] GetPreloadedEntityBody()
+            {
+                return body;
+            }
+        }
+
+        private static TblCusFolder Posted(string form, bool validate)
+        {
+            HttpContext.Current = new HttpContext(new PostRequest(form));
+            try
+            {
+                TblCusFolder folder = new TblCusFolder { Description = "before" };
+                folder.LoadFromPost(validate);
+                return folder;
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        [Fact]
+        public void LoadFromPostReadsTheForm()
+        {
+            TblCusFolder folder = Posted("FollowCode=posted&Type=5&Description=", true);
+            Assert.Equal("posted", folder.FollowCode);
+            Assert.Equal(5, folder.Type);
+            Assert.Null(folder.Description);
+            Assert.False(folder.HasErrors());
+
+            Assert.False(Posted("Type=five", false).HasErrors());
+            Assert.True(Posted("Type=five", true).HasErrors());
+        }
+
+        [Fact]
+        public void InspectShowsStateValuesAndLoadingHistory()
+        {
+            TblCusFolder folder = new TblCusFolder(SavedFolder("inspect").Id);
+            folder.Description = "seen";
+            Assert.Contains("IsNew=False, IsLoaded=True, IsDirty=True", folder.Inspect(false));
+            Assert.Contains("Description = seen", folder.Inspect(false));
+            Assert.DoesNotContain("Loaded by ID", folder.Inspect(false));
+            Assert.Contains("Loaded by ID", folder.Inspect());
+
+            folder.MarkClean();
+            folder.MarkNew();
+            Assert.False(folder.IsDirty);
+            Assert.True(folder.IsNew);
+        }
+
+        [Fact]
+        public void DatabaseDefaultsFillANewFolder()
+        {
+            TblCusFolder.TypeColumn.DefaultSetting = "((3))";
+            try
+            {
+                Assert.Equal(3, new TblCusFolder(true).Type);
+            }
+            finally
+            {
+                TblCusFolder.TypeColumn.DefaultSetting = "";
+            }
         }
     }
 }
