@@ -24,15 +24,16 @@ namespace DataAccess.Example
             second.Save();
             TblCusFolder third = new TblCusFolder { Type = 1, FollowCode = "F-3", Description = "Lease" };
             third.Save();
-            Console.WriteLine("Added folders F-1, F-2 (ID {0}) and F-3 (ID {1})", second.Id, third.Id);
+            Console.WriteLine("Added folders F-1, F-2 and F-3 (ID {0})", third.Id);
 
             TblCusFolder byCode = new TblCusFolder("FollowCode", "F-1");
-            Console.WriteLine("Loaded by FollowCode F-1: ID {0}, {1}, registered {2:yyyy-MM-dd}", byCode.Id, byCode.Description, byCode.RegDate);
-            Console.WriteLine("Loaded by ID {0}: {1}, {2}", second.Id, new TblCusFolder(second.Id).FollowCode, new TblCusFolder(second.Id).Description);
+            Console.WriteLine("Loaded F-1 by FollowCode: ID {0}, {1}", byCode.Id, byCode.Description);
+            Console.WriteLine("Loaded ID {0}: {1}", second.Id, new TblCusFolder(second.Id).Description);
 
             TblCusFolder.Update(byCode.Id, customer.Id, 1, "F-1", new DateTime(2026, 12, 1), new DateTime(2026, 12, 9), true, "Lawyer", "Contract review", expert.Id, "Signed");
             TblCusFolder done = new TblCusFolder(byCode.Id);
-            Console.WriteLine("Updated F-1: done {0} on {1:yyyy-MM-dd}, {2}", done.IsDone, done.DoneDate, done.ExpDescription);
+            Console.WriteLine("Updated F-1: " + done.ToXML());
+            Console.Write(done.Inspect());
             Console.WriteLine("F-1's customer {0}, expert {1}; F-3's expert: {2}", done.TblCustomer.Id, done.TblExpert.Id, third.TblExpert == null ? "none" : "some");
 
             TblCusFolderCollection folders = new TblCusFolderCollection();
